@@ -462,6 +462,7 @@ namespace NesEmu
             string oldRomName = cartrige.romName;
 
             cartrige.LoadCart(romUrl);
+            LoadSaveRam(romUrl);
             // Created after the cartridge is loaded, because Mapper.Create reads the engine it is
             // given.
             mapper = Mapper.Create(this);
