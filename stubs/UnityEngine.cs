@@ -12,13 +12,11 @@ namespace UnityEngine
 {
     public class GameObject
     {
-        public string name;
         internal readonly List<Component> components = new List<Component>();
         public bool activeSelf { get; private set; }
 
         public GameObject(string name, bool active = true)
         {
-            this.name = name;
             this.activeSelf = active;
             Player.objects.Add(this);
         }
