@@ -88,7 +88,6 @@ public static class Program
                         }
                         break;
                     default:
-                        // A public method of Emulator, as the scene's buttons call them.
                         var method = typeof(Emulator).GetMethods().First(m => m.Name == words[0] && m.GetParameters().Length == (arg == "" ? 0 : 1));
                         method.Invoke(emulator, method.GetParameters().Select(p => Convert.ChangeType(arg, p.ParameterType)).ToArray());
                         Frames(1);
@@ -101,7 +100,6 @@ public static class Program
             }
             Console.WriteLine(Status(emulator));
         }
-        // End of input closes the window.
         Application.Quit();
     }
 }

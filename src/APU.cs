@@ -11,7 +11,6 @@ namespace NesEmu
         static int[] Lengths = { 10, 254, 20, 2, 40, 4, 80, 6, 160, 8, 60, 10, 14, 12, 26, 14,
             12, 16, 24, 18, 48, 20, 96, 22, 192, 24, 72, 26, 16, 28, 32, 30 };
         static int[] NoisePeriods = { 4, 8, 16, 32, 64, 96, 128, 160, 202, 254, 380, 508, 762, 1016, 2034, 4068 };
-        // 44100 Hz at 60 frames a second
         const double SampleStep = Engine.CyclePerFrame / 3.0 / 735;
 
         public ConcurrentQueue<float> queue = new ConcurrentQueue<float>();

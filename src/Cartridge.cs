@@ -30,7 +30,6 @@ namespace NesEmu
             romName = Path.GetFileNameWithoutExtension(path);
         }
 
-        /// <summary>The whole file, its path and CHR (which may be RAM).</summary>
         public void SaveState(BinaryWriter writer)
         {
             writer.Write(image.Length);

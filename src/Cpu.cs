@@ -65,7 +65,6 @@ namespace NesEmu
             bool odd = (cc & 1) != 0, yi = (op & 0xD6) == 0x96;
             bool read = aaa != 4 && (cc == 1 || aaa == 5 || (op & 0x1F) == 0x1C);
             cycle += (Cycles[op] - '0') * 3;
-            // ad stays -1 for implied and accumulator modes.
             switch (bbb)
             {
                 case 0:

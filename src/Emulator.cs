@@ -223,11 +223,11 @@ namespace NesEmu
             engine.RunFrame(count);
         }
 
-        void OnApplicationFocus(bool lostFocus)
+        void OnApplicationFocus(bool hasFocus)
         {
             if (engine != null)
             {
-                if (lostFocus)
+                if (!hasFocus)
                 {
                     engine.Suspend();
                 }
@@ -261,6 +261,7 @@ namespace NesEmu
             PlayerPrefs.SetInt("Screenmanager Is Fullscreen mode", 1);
             PlayerPrefs.DeleteKey("Screenmanager Resolution Height");
             PlayerPrefs.DeleteKey("Screenmanager Resolution Width");
+            PlayerPrefs.Save();
             this.speaker.enable = false;
             engine.SetCmd(Engine.CMD.QUIT, null);
             // The engine thread is a foreground thread; killing the process ends it without

@@ -123,6 +123,7 @@ namespace NesEmu
         public void Quit()
         {
             this.quitting = true;
+            StartFrame.Set();
         }
 
         private void Restart()
@@ -506,11 +507,23 @@ namespace NesEmu
         {
             if (this.IsRunning || this.IsPaused)
             {
-                using (var writer = new BinaryWriter(new FileStream(path, FileMode.Create, FileAccess.Write)))
+                try
                 {
-                    // Set before writing so the file records its own path.
-                    this.savePath = path;
-                    this.SaveState(writer);
+                    using (var writer = new BinaryWriter(new FileStream(path, FileMode.Create, FileAccess.Write)))
+                    {
+                        // Set before writing so the file records its own path.
+                        this.savePath = path;
+                        this.SaveState(writer);
+                    }
+                }
+                catch (Exception e)
+                {
+                    UnityThreadHelper.Dispatcher.Dispatch(
+                        () =>
+                        {
+                            UIController.Ins.MsgBox("Error", e.Message);
+                        }
+                        );
                 }
                 // Saving resumes a paused game.
                 this.Play();

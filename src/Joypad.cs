@@ -26,7 +26,6 @@ namespace NesEmu
             shift = buttons;
         }
 
-        /// <summary>1 after the eighth read.</summary>
         public byte Read()
         {
             if (strobe) shift = buttons;

@@ -23,7 +23,6 @@ namespace NesEmu
             saveRam = ReadBytes(reader, 8192);
         }
 
-        /// <summary>Exactly n bytes, else EndOfStreamException.</summary>
         public static byte[] ReadBytes(BinaryReader reader, int n)
         {
             byte[] b = reader.ReadBytes(n);

@@ -201,6 +201,7 @@ namespace UnityEngine
 
         public static void SetInt(string key, int value) => prefs[key] = value;
         public static void DeleteKey(string key) => prefs.Remove(key);
+        public static void Save() { }
     }
 
     public class Camera : Component

@@ -2,12 +2,12 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 
 namespace NesEmu.Tests
 {
-    /// <summary>The jobs of DESIGN.md through the example's scene, one scene a test.</summary>
     public class JobTests : IDisposable
     {
         const string Counter = "E6004C0080";
@@ -127,6 +127,7 @@ namespace NesEmu.Tests
             emulator.Open(state);
             Until(() => engine.cartrige.romName == "counter" && engine.IsRunning);
             Error(() => emulator.QuickLoad(), "quick.sav not found", false);
+            Error(() => emulator.SaveState(state + "/x"), "", false);
             Paused(0x66);
             emulator.QuickSave();
             Until(() => engine.IsRunning);
@@ -185,6 +186,11 @@ namespace NesEmu.Tests
         [Fact]
         public void QuitEndsTheProcess()
         {
+            engine.Quit();
+            Thread.Sleep(500);
+            emulator.Play();
+            Thread.Sleep(500);
+            Assert.True(engine.IsPaused);
             using var process = Process.Start(new ProcessStartInfo("dotnet", "NesEmu.dll") { RedirectStandardInput = true });
             process.StandardInput.WriteLine("Quit");
             Assert.True(process.WaitForExit(20000));
