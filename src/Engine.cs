@@ -422,7 +422,6 @@ namespace NesEmu
         private void LoadSaveRam(string url)
         {
             Stream f = null;
-            WWW www = null;
             if (this.cartrige.save_ram_present)
             {
                 string savFile = url;
@@ -449,19 +448,12 @@ namespace NesEmu
                         f.Dispose();
                         f = null;
                     }
-                    if (www != null)
-                    {
-                        www.Dispose();
-                        www = null;
-                    }
                 }
             }
         }
 
         public void LoadCart(string romUrl)
         {
-            string oldRomName = cartrige.romName;
-
             cartrige.LoadCart(romUrl);
             LoadSaveRam(romUrl);
             // Created after the cartridge is loaded, because Mapper.Create reads the engine it is
@@ -535,8 +527,6 @@ namespace NesEmu
             BinaryReader reader = null;
             try
             {
-                string oldRomName = cartrige.romName;
-
                 reader = new BinaryReader(new FileStream(path, FileMode.Open, FileAccess.Read));
 
                 this.LoadState(reader);

@@ -14,7 +14,7 @@ namespace NesEmu
         }
     
         public override int GetHashCode () {
-            long res = (long)2166136261;
+            long res = 2166136261;
             res = (res + (int)(this.low >> 32)) * 23;
             res = (res + (int)(this.low)) * 23;
             res = (res + (int)(this.high >> 32)) * 23;

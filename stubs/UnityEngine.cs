@@ -223,11 +223,6 @@ namespace UnityEngine
         public byte[] bytes;
     }
 
-    public class WWW : IDisposable
-    {
-        public void Dispose() { }
-    }
-
     public struct Color32
     {
         public byte r, g, b, a;
