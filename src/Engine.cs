@@ -40,7 +40,7 @@ namespace NesEmu
 
         public const int CyclesPerScanline = 341;
         public const int ScanlinesPerFrame = 262;
-        public const int CyclePerFrame = 89342;    //341*262
+        public const int CyclePerFrame = CyclesPerScanline * ScanlinesPerFrame;
         /// <summary>
         /// Pending frames are capped at this, so requests made during a stall never pile up into a
         /// burst of catch-up frames.
