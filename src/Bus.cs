@@ -3,7 +3,7 @@ namespace NesEmu
     /// <summary>The CPU address map; unmapped reads give 0.</summary>
     public class Bus
     {
-        public Cpu cpu; public PPU ppu; public APU apu; public Cartridge cartrige; public Mapper mapper; public Joypad joypad; public Memory mem;
+        public Cpu cpu; public PPU ppu; public APU apu; public Cartridge cartridge; public Mapper mapper; public Joypad joypad; public Memory mem;
 
         public Bus(Engine engine) { }
 

@@ -52,7 +52,7 @@ namespace NesEmu
         public Cpu cpu { get { return this.bus.cpu; } set { this.bus.cpu = value; } }
         public PPU ppu { get { return this.bus.ppu; } set { this.bus.ppu = value; } }
         public APU apu { get { return this.bus.apu; } set { this.bus.apu = value; } }
-        public Cartridge cartrige { get { return this.bus.cartrige; } set { this.bus.cartrige = value; } }
+        public Cartridge cartridge { get { return this.bus.cartridge; } set { this.bus.cartridge = value; } }
         public Mapper mapper { get { return this.bus.mapper; } set { this.bus.mapper = value; } }
         public Joypad joypad { get { return this.bus.joypad; } set { this.bus.joypad = value; } }
         public Memory mem { get { return this.bus.mem; } set { this.bus.mem = value; } }
@@ -407,7 +407,7 @@ namespace NesEmu
         {
             this.bus = new Bus(this);
             this.mem = new Memory();
-            this.cartrige = new Cartridge();
+            this.cartridge = new Cartridge();
             // Stays null until LoadCart creates it from the loaded cartridge.
             this.mapper = null;
             this.cpu = new Cpu(this);
@@ -422,7 +422,7 @@ namespace NesEmu
         private void LoadSaveRam(string url)
         {
             Stream f = null;
-            if (this.cartrige.save_ram_present)
+            if (this.cartridge.save_ram_present)
             {
                 string savFile = url;
                 // The last three characters are replaced, e.g. "game.nes" becomes "game.sav"; url
@@ -454,7 +454,7 @@ namespace NesEmu
 
         public void LoadCart(string romUrl)
         {
-            cartrige.LoadCart(romUrl);
+            cartridge.LoadCart(romUrl);
             LoadSaveRam(romUrl);
             // Created after the cartridge is loaded, because Mapper.Create reads the engine it is
             // given.
@@ -467,7 +467,7 @@ namespace NesEmu
             {
                 // Saved as quick.sav beside romPath; after a state load romPath is the state file,
                 // so the quick save goes beside that file.
-                string savepath = Path.Combine(Path.GetDirectoryName(cartrige.romPath), Emulator.Ins.Info["quick_save"]);
+                string savepath = Path.Combine(Path.GetDirectoryName(cartridge.romPath), Emulator.Ins.Info["quick_save"]);
                 SaveState(savepath); 
             }
 
@@ -475,7 +475,7 @@ namespace NesEmu
 
         public void QuickLoad()
         {
-            string savepath = Path.Combine(Path.GetDirectoryName(cartrige.romPath), Emulator.Ins.Info["quick_save"]);
+            string savepath = Path.Combine(Path.GetDirectoryName(cartridge.romPath), Emulator.Ins.Info["quick_save"]);
 
             if(File.Exists(savepath))
             {
@@ -531,7 +531,7 @@ namespace NesEmu
 
                 this.LoadState(reader);
                 // romPath now points to the state file, which moves the quick save location.
-                cartrige.romPath = path;
+                cartridge.romPath = path;
                 // The state byte read from the file is overridden: the engine is always PAUSED
                 // here, then Play makes it RUNNING.
                 this.state = STATE.PAUSED;
@@ -573,7 +573,7 @@ namespace NesEmu
             //mem
             this.mem.SaveState(writer);
             //cart
-            this.cartrige.SaveState(writer);
+            this.cartridge.SaveState(writer);
             //mapper
             this.mapper.SaveState(writer);
 
@@ -594,8 +594,8 @@ namespace NesEmu
             this.frameCounter = reader.ReadUInt32();
             //mem
             this.mem.LoadState(reader);
-            //cartrige
-            cartrige.LoadState(reader);
+            //cartridge
+            cartridge.LoadState(reader);
             //mapper
             mapper = Mapper.Create(this);
             // The mapper is rebuilt from the restored cartridge before its own state is read into

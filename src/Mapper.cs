@@ -10,8 +10,8 @@ namespace NesEmu
 
         public static Mapper Create(Engine engine)
         {
-            int n = engine.cartrige.mapperNumber;
-            return n == 0 ? new Mapper { cart = engine.cartrige }
+            int n = engine.cartridge.mapperNumber;
+            return n == 0 ? new Mapper { cart = engine.cartridge }
                 : throw new NotSupportedException("Mapper " + n + " is not supported");
         }
 

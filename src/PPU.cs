@@ -128,7 +128,7 @@ namespace NesEmu
         int Mem(int a, int d)
         {
             a &= 0x3FFF;
-            int i = a >= 0x3F00 ? 0x800 | a & ((a & 0x13) == 0x10 ? 0x0F : 0x1F) : engine.cartrige.mirroring == 1 ? a & 0x7FF : a & 0x3FF | a >> 1 & 0x400;
+            int i = a >= 0x3F00 ? 0x800 | a & ((a & 0x13) == 0x10 ? 0x0F : 0x1F) : engine.cartridge.mirroring == 1 ? a & 0x7FF : a & 0x3FF | a >> 1 & 0x400;
             if (a < 0x2000 && d >= 0) engine.mapper.WriteChr(a, (byte)d);
             vram[i] = d < 0 || a < 0x2000 ? vram[i] : (byte)d;
             return a < 0x2000 ? engine.mapper.ReadChr(a) : vram[i];
