@@ -22,7 +22,7 @@ namespace NesEmu
         /// at the 60 fps set in Emulator.
         /// </summary>
         readonly int threshold = Mathf.RoundToInt(CYCLE / RATE) - 1;
-        Vector3 oldPost = Vector3.zero;
+        Vector3 oldPosition = Vector3.zero;
 
         private void Start()
         {
@@ -30,7 +30,7 @@ namespace NesEmu
             count = 0;
             Cursor.visible = true;
             panelTrigger.SetActive(false);
-            oldPost = Input.mousePosition;
+            oldPosition = Input.mousePosition;
         }
 
 
@@ -62,9 +62,9 @@ namespace NesEmu
                 panelTrigger.SetActive(true);
                 count = 0;
             }
-            else if (oldPost != Input.mousePosition)
+            else if (oldPosition != Input.mousePosition)
             {
-                oldPost = Input.mousePosition;
+                oldPosition = Input.mousePosition;
                 count = 0;
                 Cursor.visible = true;
                 panelTrigger.SetActive(true);

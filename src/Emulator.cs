@@ -209,7 +209,7 @@ namespace NesEmu
             speaker.GetComponent<AudioSource>().volume = enable ? 1F : 0F;
         }
 
-        public void StereoEnable(bool enalbe)
+        public void StereoEnable(bool enable)
         {
         }
 
