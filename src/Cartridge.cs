@@ -5,7 +5,7 @@ namespace NesEmu
 {
     public class Cartridge
     {
-        public byte[] prg, chr; public bool chrRam; public int mirroring; public bool save_ram_present; public int mapperNumber; public string romName, romPath;
+        public byte[] prg, chr; public bool chrRam; public int mirroring; public bool save_ram_present; public int mapperNumber; public string romPath;
         byte[] image;
 
         /// <summary>"-1" loads the built-in cart. A bad file throws before anything changes.</summary>
@@ -27,7 +27,6 @@ namespace NesEmu
             mapperNumber = d[7] & 0xF0 | d[6] >> 4;
             image = d;
             romPath = path;
-            romName = Path.GetFileNameWithoutExtension(path);
         }
 
         public void SaveState(BinaryWriter writer)

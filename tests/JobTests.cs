@@ -89,7 +89,7 @@ namespace NesEmu.Tests
         public void OpenRunsACartAndRefusesABadFile()
         {
             Open(Counter, "counter.nes");
-            Assert.Equal("counter", engine.cartridge.romName);
+            Assert.EndsWith("counter.nes", engine.cartridge.romPath);
             Error(() => emulator.Open(Carts.Save(Carts.Nrom(Counter, 0x10))), "Mapper 1");
             Open(Counter);
             Error(() => emulator.Open(Carts.Save(new byte[99])), "iNES");
@@ -125,7 +125,7 @@ namespace NesEmu.Tests
             Until(() => engine.IsRunning && engine.mem.ram[0x10] == 0x55);
             Open("4C0080", "other.nes");
             emulator.Open(state);
-            Until(() => engine.cartridge.romName == "counter" && engine.IsRunning);
+            Until(() => engine.cartridge.romPath == state && engine.IsRunning);
             Error(() => emulator.QuickLoad(), "quick.sav not found", false);
             Error(() => emulator.SaveState(state + "/x"), "", false);
             Paused(0x66);
